@@ -18,13 +18,38 @@ static public class MailMessageExt
 {
     /// <summary>
     /// Writes the complete MIME text of the message into the stream without sending it, by calling
-    /// the framework's internal MailWriter and MailMessage.Send through reflection. A missing
-    /// internal member gives null and a NullReferenceException.
+    /// the framework's internal MailWriter and MailMessage.Send through reflection. Where the
+    /// runtime has no MailWriter (Mono), SmtpClient writes the message into a temp pickup folder
+    /// and that file is copied into the stream.
     /// </summary>
     public static void Save(this MailMessage Message, MemoryStream stream)
     {
         Type _smtpclient = typeof(SmtpClient);
         Type _mailwriter = _smtpclient.Assembly.GetType("System.Net.Mail.MailWriter");
+        if (_mailwriter == null)
+        {
+            string strTempFolder = Path.Combine(Path.GetTempPath(), "briveTra", Guid.NewGuid().ToString());
+            Directory.CreateDirectory(strTempFolder);
+            try
+            {
+                SmtpClient client = new SmtpClient();
+                client.DeliveryMethod = SmtpDeliveryMethod.SpecifiedPickupDirectory;
+                client.PickupDirectoryLocation = strTempFolder;
+                client.Send(Message);
+                // the attachments are read again by the real send
+                foreach (Attachment attachment in Message.Attachments)
+                {
+                    attachment.ContentStream.Position = 0;
+                }
+                byte[] data = File.ReadAllBytes(Directory.GetFiles(strTempFolder)[0]);
+                stream.Write(data, 0, data.Length);
+            }
+            finally
+            {
+                Directory.Delete(strTempFolder, true);
+            }
+            return;
+        }
         object _mailwriter1;
         object[] _params;
         ConstructorInfo _mailwritercontructor = _mailwriter.GetConstructor(BindingFlags.Instance | BindingFlags.NonPublic, null, new Type[] { typeof(Stream) }, null);
@@ -181,6 +206,324 @@ namespace briveTra
 		}
 
         /// <summary>
+        /// Fills the mail from the caller's strings and shows NewMail when blDialog is set or no To
+        /// address is left. Returns false with m_strError set when the user cancels.
+        /// </summary>
+        protected bool CreateMail(
+            MailMessage Message,
+            string strSender,
+            string strSubject,
+            string strBody,
+            string strMailTo,
+            string strCC,
+            string strAttachments,
+            bool blDialog)
+        {
+            char[] pszSeparator = null;
+            string[] pszTo = null;
+            string[] pszCCa = null;
+            string[] pszAttach = null;
+
+            Message.SubjectEncoding = System.Text.Encoding.UTF8;
+            Message.Subject = strSubject;
+            // HTML is assumed only when the body contains lowercase "<html"; the match is
+            // case-sensitive.
+            if (strBody.Length > 0 && strBody.Contains("<html"))
+            {
+                Message.IsBodyHtml = true;
+            }
+            else
+            {
+                Message.IsBodyHtml = false;
+            }
+            Message.BodyEncoding = System.Text.Encoding.UTF8;
+            Message.Body = strBody;
+            // An empty or malformed sender throws here, and the call fails with that exception
+            // text.
+            Message.From = new MailAddress(strSender);
+
+            // set recipients
+            if (strMailTo.Length > 0)
+            {
+                pszSeparator = new char[] { ',', ';' };
+                // Both ',' and ';' separate addresses. Entries without '@' are dropped
+                // silently, so bad input can leave To empty, which forces the dialog below.
+                pszTo = strMailTo.Split(pszSeparator);
+
+                foreach (string strMail in pszTo)
+                {
+                    if (strMail.Contains("@"))
+                    {
+                        Message.To.Add(strMail);
+                    }
+                }
+            }
+            if (strCC.Length > 0)
+            {
+                pszSeparator = new char[] { ',', ';' };
+                pszCCa = strCC.Split(pszSeparator);
+
+                foreach (string strMail in pszCCa)
+                {
+                    if (strMail.Contains("@"))
+                    {
+                        Message.CC.Add(strMail);
+                    }
+                }
+            }
+
+            // set attachments
+            if (strAttachments.Length > 0)
+            {
+                pszSeparator = new char[] { ',', ';' };
+                // Each path is opened now, so a missing file fails the call before any dialog.
+                // Split keeps empty entries, so "a.pdf;" yields an empty path, which throws.
+                pszAttach = strAttachments.Split(pszSeparator);
+
+                foreach (string strAttach in pszAttach)
+                {
+                    Attachment attachment = new Attachment(strAttach);
+                    attachment.Name = Path.GetFileName(strAttach);
+                    Message.Attachments.Add(attachment);
+                }
+            }
+
+            // dialog
+            if (blDialog || Message.To.Count == 0)
+            {
+                // check if form exists
+                NewMail NewMailForm = new NewMail();
+
+                NewMailForm.SendHTML = Message.IsBodyHtml;
+                NewMailForm.body = Message.Body;
+                NewMailForm.from = Message.From.Address;
+                foreach (MailAddress tmp in Message.To)
+                {
+                    NewMailForm.to = NewMailForm.to + tmp.Address + ";";
+                }
+                if (!String.IsNullOrEmpty(NewMailForm.to))
+                {
+                    NewMailForm.to = NewMailForm.to.TrimEnd(new char[] { ';' });
+                }
+                foreach (MailAddress tmp in Message.CC)
+                {
+                    NewMailForm.cc = NewMailForm.cc + tmp.Address + ";";
+                }
+                if (!String.IsNullOrEmpty(NewMailForm.cc))
+                {
+                    NewMailForm.cc = NewMailForm.cc.TrimEnd(new char[] { ';' });
+                }
+                foreach (MailAddress tmp in Message.Bcc)
+                {
+                    NewMailForm.bcc = NewMailForm.bcc + tmp.Address + ";";
+                }
+                if (!String.IsNullOrEmpty(NewMailForm.bcc))
+                {
+                    NewMailForm.bcc = NewMailForm.bcc.TrimEnd(new char[] { ';' });
+                }
+
+                // set attachments
+                if (strAttachments.Length > 0)
+                {
+                    pszSeparator = new char[] { ',', ';' };
+                    pszAttach = strAttachments.Split(pszSeparator);
+
+                    foreach (string strAttach in pszAttach)
+                    {
+                        NewMailForm.attach.Add(strAttach);
+                    }
+                }
+
+                NewMailForm.subject = Message.Subject;
+                // Cancel ends the call before any server is contacted.
+                if (NewMailForm.ShowDialog() != DialogResult.OK)
+                {
+                    m_strError = "Der Mailversandt wurde vom Benutzer abgebrochen!";
+
+                    // dispose attachments
+                    if (Message != null)
+                    {
+                        foreach (Attachment attachment in Message.Attachments)
+                        {
+                            attachment.Dispose();
+                        }
+                    }
+
+                    return (false);
+                }
+
+                // update
+                Message.Subject = NewMailForm.subject;
+                Message.Body = NewMailForm.body;
+                if (NewMailForm.SendHTML)
+                {
+                    Message.IsBodyHtml = true;
+                }
+                else
+                {
+                    Message.IsBodyHtml = false;
+                }
+
+                // clear recipients
+                Message.To.Clear();
+                Message.CC.Clear();
+                Message.Bcc.Clear();
+
+                // clear attachments 
+                if (Message != null)
+                {
+                    foreach (Attachment attachment in Message.Attachments)
+                    {
+                        attachment.Dispose();
+                    }
+                }
+                Message.Attachments.Clear();
+
+                // set recipients
+                strMailTo = NewMailForm.to;
+                strCC = NewMailForm.cc;
+                string strBCC = NewMailForm.bcc;
+                if (strMailTo.Length > 0)
+                {
+                    pszSeparator = new char[] { ',', ';' };
+                    pszTo = strMailTo.Split(pszSeparator);
+
+                    foreach (string tmp in pszTo)
+                    {
+                        if (tmp.Contains("@"))
+                        {
+                            Message.To.Add(tmp);
+                        }
+                    }
+                }
+                if (strCC.Length > 0)
+                {
+                    pszSeparator = new char[] { ',', ';' };
+                    pszCCa = strCC.Split(pszSeparator);
+
+                    foreach (string tmp in pszCCa)
+                    {
+                        if (tmp.Contains("@"))
+                        {
+                            Message.CC.Add(tmp);
+                        }
+                    }
+                }
+                if (strBCC.Length > 0)
+                {
+                    pszSeparator = new char[] { ',', ';' };
+                    pszTo = strBCC.Split(pszSeparator);
+
+                    foreach (string tmp in pszTo)
+                    {
+                        if (tmp.Contains("@"))
+                        {
+                            Message.Bcc.Add(tmp);
+                        }
+                    }
+                }
+
+                // attachments
+                foreach (string attachment in NewMailForm.attach)
+                {
+                    Attachment attach = new Attachment(attachment);
+                    attach.Name = Path.GetFileName(attachment);
+                    Message.Attachments.Add(attach);
+                }
+            }
+
+            return (true);
+        }
+
+        /// <summary>
+        /// Reads an empty user or password from HKCU\strPath. The key is returned only when one of
+        /// them had to be read; only then are the credentials from the login dialog written back.
+        /// </summary>
+        protected static RegistryKey ReadLogin(string strPath, ref string strUser, ref string strPW)
+        {
+            RegistryKey key = null;
+
+            // read default data from registry
+            if (strUser.Length == 0)
+            {
+                // A failed read is ignored and leaves the value empty.
+                try
+                {
+                    key = Registry.CurrentUser.CreateSubKey(strPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    strUser = (string)key.GetValue("User", "");
+                }
+                catch (Exception)
+                {
+                    // ignore
+                }
+            }
+            if (strPW.Length == 0)
+            {
+                try
+                {
+                    key = Registry.CurrentUser.CreateSubKey(strPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    Byte[] value = (Byte[])key.GetValue("PW");
+                    Security.UnProtectString(value, ref strPW);
+                }
+                catch (Exception)
+                {
+                    // ignore
+                }
+            }
+
+            return (key);
+        }
+
+        /// <summary>
+        /// Shows the Login dialog; false on Cancel. After OK the new user, domain and password are
+        /// returned and, where key is set, kept there.
+        /// </summary>
+        protected static bool AskLogin(RegistryKey key, string strMessage, ref string strUser, ref string strDomain, ref string strPW, bool blEditDomain)
+        {
+            // get new login data
+            Login LoginForm = new Login();
+
+            LoginForm.message = strMessage;
+            LoginForm.user = strUser;
+            LoginForm.domain = strDomain;
+            LoginForm.password = strPW;
+            LoginForm.edit_user = true;
+            LoginForm.edit_domain = blEditDomain;
+
+            if (LoginForm.ShowDialog() != DialogResult.OK)
+            {
+                return (false);
+            }
+
+            // get new parameter
+            strUser = LoginForm.user;
+            strDomain = LoginForm.domain;
+            strPW = LoginForm.password;
+
+            // update
+            if (key != null)
+            {
+                Byte[] oHex = null;
+
+                // Password is stored as the binary from Security.ProtectString;
+                // the user name is stored as a plain string.
+                Security.ProtectString(strPW, ref oHex);
+
+                try
+                {
+                    key.SetValue("User", strUser, RegistryValueKind.String);
+                    key.SetValue("PW", oHex, RegistryValueKind.Binary);
+                }
+                catch (Exception exc_2)
+                {
+                    throw exc_2;
+                }
+            }
+
+            return (true);
+        }
+
+        /// <summary>
         /// Sends via SMTP, after an optional edit dialog, and first stores a copy in the IMAP sent
         /// folder when an IMAP server is given. Strings are converted as in SendMailExchange.
         /// Returns false with m_strError set on failure or cancel.
@@ -209,11 +552,7 @@ namespace briveTra
             int blTLS12)
         {
             string strAccount;
-            string strMailTo;
-            string strCC;
             string strSubject;
-            string strBody;
-            string strAttachments;
             string strIMAPServer;
             string strUser;
             string strPW;
@@ -222,10 +561,6 @@ namespace briveTra
             string strSMTPUser;
             string strSMTPPW;
             string strSender;
-            char[] pszSeparator = null;
-            string[] pszTo = null;
-            string[] pszCCa = null;
-            string[] pszAttach = null;
             MailMessage Message = null;
             InternetMail.Message newMessage = null;
             Client client = null;
@@ -260,224 +595,17 @@ namespace briveTra
                     strAccount = "(default)";
                 }
 
-                Message.SubjectEncoding = System.Text.Encoding.UTF8;
-                Message.Subject = new string(pszSubject);
-                strBody = new string(pszBody);
-                // HTML is assumed only when the body contains lowercase "<html"; the match is
-                // case-sensitive.
-                if (strBody.Length > 0 && strBody.Contains("<html"))
-                {
-                    Message.IsBodyHtml = true;
-                }
-                else
-                {
-                    Message.IsBodyHtml = false;
-                }
-                Message.BodyEncoding = System.Text.Encoding.UTF8;
-                Message.Body = strBody;
-                // An empty or malformed sender throws here, and the call fails with that exception
-                // text.
-                Message.From = new MailAddress(strSender);
-
                 // add message id
                 Guid id = Guid.NewGuid();
                 // Format "<guid@smtp-server>".
                 string strMessageId = "<" + id + "@" + strSMTPServer + ">";
                 Message.Headers.Add("Message-ID", strMessageId);
 
-                // set recipients
-                strMailTo = new string(pszMailTo);
-                strCC = new string(pszCC);
-                if (strMailTo.Length > 0)
+                if (!CreateMail(Message, strSender, new string(pszSubject), new string(pszBody), new string(pszMailTo), new string(pszCC), new string(pszAttachments), blDialog != 0))
                 {
-                    pszSeparator = new char[] { ',', ';' };
-                    // Both ',' and ';' separate addresses. Entries without '@' are dropped
-                    // silently, so bad input can leave To empty, which forces the dialog below.
-                    pszTo = strMailTo.Split(pszSeparator);
-
-                    foreach (string strMail in pszTo)
-                    {
-                        if (strMail.Contains("@"))
-                        {
-                            Message.To.Add(strMail);
-                        }
-                    }
-                }
-                if (strCC.Length > 0)
-                {
-                    pszSeparator = new char[] { ',', ';' };
-                    pszCCa = strCC.Split(pszSeparator);
-
-                    foreach (string strMail in pszCCa)
-                    {
-                        if (strMail.Contains("@"))
-                        {
-                            Message.CC.Add(strMail);
-                        }
-                    }
+                    return (false);
                 }
 
-                // set attachments
-                strAttachments = new string(pszAttachments);
-                if (strAttachments.Length > 0)
-                {
-                    pszSeparator = new char[] { ',', ';' };
-                    // Each path is opened now, so a missing file fails the call before any dialog.
-                    // Split keeps empty entries, so "a.pdf;" yields an empty path, which throws.
-                    pszAttach = strAttachments.Split(pszSeparator);
-
-                    foreach (string strAttach in pszAttach)
-                    {
-                        Attachment attachment = new Attachment(strAttach);
-                        attachment.Name = Path.GetFileName(strAttach);
-                        Message.Attachments.Add(attachment);
-                    }
-                }
-
-                // dialog
-                if (blDialog != 0 || Message.To.Count == 0)
-                {
-                    // check if form exists
-                    NewMail NewMailForm = new NewMail();
-
-                    NewMailForm.SendHTML = Message.IsBodyHtml;
-                    NewMailForm.body = Message.Body;
-                    NewMailForm.from = Message.From.Address;
-                    foreach (MailAddress tmp in Message.To)
-                    {
-                        NewMailForm.to = NewMailForm.to + tmp.Address + ";";
-                    }
-                    if (!String.IsNullOrEmpty(NewMailForm.to))
-                    {
-                        NewMailForm.to = NewMailForm.to.TrimEnd(new char[] { ';' });
-                    }
-                    foreach (MailAddress tmp in Message.CC)
-                    {
-                        NewMailForm.cc = NewMailForm.cc + tmp.Address + ";";
-                    }
-                    if (!String.IsNullOrEmpty(NewMailForm.cc))
-                    {
-                        NewMailForm.cc = NewMailForm.cc.TrimEnd(new char[] { ';' });
-                    }
-                    foreach (MailAddress tmp in Message.Bcc)
-                    {
-                        NewMailForm.bcc = NewMailForm.bcc + tmp.Address + ";";
-                    }
-                    if (!String.IsNullOrEmpty(NewMailForm.bcc))
-                    {
-                        NewMailForm.bcc = NewMailForm.bcc.TrimEnd(new char[] { ';' });
-                    }
-
-                    // set attachments
-                    strAttachments = new string(pszAttachments);
-                    if (strAttachments.Length > 0)
-                    {
-                        pszSeparator = new char[] { ',', ';' };
-                        pszAttach = strAttachments.Split(pszSeparator);
-
-                        foreach (string strAttach in pszAttach)
-                        {
-                            NewMailForm.attach.Add(strAttach);
-                        }
-                    }
-
-                    NewMailForm.subject = Message.Subject;
-                    // Cancel ends the call before any IMAP or SMTP connection is made.
-                    if (NewMailForm.ShowDialog() != DialogResult.OK)
-                    {
-                        m_strError = "Der Mailversandt wurde vom Benutzer abgebrochen!";
-
-                        // dispose attachments
-                        if (Message != null)
-                        {
-                            foreach (Attachment attachment in Message.Attachments)
-                            {
-                                attachment.Dispose();
-                            }
-                        }
-
-                        return (false);
-                    }
-
-                    // update
-                    Message.Subject = NewMailForm.subject;
-                    Message.Body = NewMailForm.body;
-                    if (NewMailForm.SendHTML)
-                    {
-                        Message.IsBodyHtml = true;
-                    }
-                    else
-                    {
-                        Message.IsBodyHtml = false;
-                    }
-
-                    // clear recipients
-                    Message.To.Clear();
-                    Message.CC.Clear();
-                    Message.Bcc.Clear();
-
-                    // clear attachments 
-                    if (Message != null)
-                    {
-                        foreach (Attachment attachment in Message.Attachments)
-                        {
-                            attachment.Dispose();
-                        }
-                    }
-                    Message.Attachments.Clear();
-
-                    // set recipients
-                    strMailTo = NewMailForm.to;
-                    strCC = NewMailForm.cc;
-                    string strBCC = NewMailForm.bcc;
-                    if (strMailTo.Length > 0)
-                    {
-                        pszSeparator = new char[] { ',', ';' };
-                        pszTo = strMailTo.Split(pszSeparator);
-
-                        foreach (string tmp in pszTo)
-                        {
-                            if (tmp.Contains("@"))
-                            {
-                                Message.To.Add(tmp);
-                            }
-                        }
-                    }
-                    if (strCC.Length > 0)
-                    {
-                        pszSeparator = new char[] { ',', ';' };
-                        pszCCa = strCC.Split(pszSeparator);
-
-                        foreach (string tmp in pszCCa)
-                        {
-                            if (tmp.Contains("@"))
-                            {
-                                Message.CC.Add(tmp);
-                            }
-                        }
-                    }
-                    if (strBCC.Length > 0)
-                    {
-                        pszSeparator = new char[] { ',', ';' };
-                        pszTo = strBCC.Split(pszSeparator);
-
-                        foreach (string tmp in pszTo)
-                        {
-                            if (tmp.Contains("@"))
-                            {
-                                Message.Bcc.Add(tmp);
-                            }
-                        }
-                    }
-
-                    // attachments
-                    foreach (string attachment in NewMailForm.attach)
-                    {
-                        Attachment attach = new Attachment(attachment);
-                        attach.Name = Path.GetFileName(attachment);
-                        Message.Attachments.Add(attach);
-                    }
-                }
 
                 // save to inbox
                 if (strIMAPServer.Length > 0)
@@ -518,36 +646,8 @@ namespace briveTra
                     int blRetry = 1;
                     // The key is opened only when user or password had to be read from the
                     // registry; only then are the credentials from the login dialog written back.
-                    RegistryKey key = null;
                     string strPath = @"Software\infra.NET\Client\briveTra\IMAP\" + strAccount;
-
-                    // read default data from registry
-                    if (strUser.Length == 0)
-                    {
-                        // A failed read is ignored and leaves the value empty.
-                        try
-                        {
-                            key = Registry.CurrentUser.CreateSubKey(strPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
-                            strUser = (string)key.GetValue("User", "");
-                        }
-                        catch (Exception)
-                        {
-                            // ignore
-                        }
-                    }
-                    if (strPW.Length == 0)
-                    {
-                        try
-                        {
-                            key = Registry.CurrentUser.CreateSubKey(strPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
-                            Byte[] value = (Byte[])key.GetValue("PW");
-                            Security.UnProtectString(value, ref strPW);
-                        }
-                        catch (Exception)
-                        {
-                            // ignore
-                        }
-                    }
+                    RegistryKey key = ReadLogin(strPath, ref strUser, ref strPW);
 
                     // loop until login succeeds !!!!
                     while (blRetry != 0)
@@ -561,45 +661,13 @@ namespace briveTra
                         }
                         catch (Exception exc_1)
                         {
-                            // get new login data
-                            Login LoginForm = new Login();
+                            string strMessage = "Auf den Mailserver (IMAP) konnte nicht zugegriffen werden. Bitte geben Sie die korrekten Zugangsdaten an oder wenden Sie sich an den Systemadministrator.";
 
-                            LoginForm.message = "Auf den Mailserver (IMAP) konnte nicht zugegriffen werden. Bitte geben Sie die korrekten Zugangsdaten an oder wenden Sie sich an den Systemadministrator.";
-                            LoginForm.user = strUser;
-                            LoginForm.domain = strIMAPServer;
-                            LoginForm.password = strPW;
-                            LoginForm.edit_user = true;
-                            LoginForm.edit_domain = false;
-
-                            blRetry = LoginForm.ShowDialog() == DialogResult.OK ? 1 : 0;
+                            blRetry = AskLogin(key, strMessage, ref strUser, ref strIMAPServer, ref strPW, false) ? 1 : 0;
                             if (blRetry == 0)
                             {
                                 // canceled
                                 throw exc_1;
-                            }
-
-                            // get new parameter
-                            strUser = LoginForm.user;
-                            strPW = LoginForm.password;
-
-                            // update
-                            if (key != null)
-                            {
-                                Byte[] oHex = null;
-
-                                // Password is stored as the binary from Security.ProtectString;
-                                // the user name is stored as a plain string.
-                                Security.ProtectString(strPW, ref oHex);
-
-                                try
-                                {
-                                    key.SetValue("User", strUser, RegistryValueKind.String);
-                                    key.SetValue("PW", oHex, RegistryValueKind.Binary);
-                                }
-                                catch (Exception exc_2)
-                                {
-                                    throw exc_2;
-                                }
                             }
                         }
                     }
@@ -709,7 +777,9 @@ namespace briveTra
                         }
                         else
                         {
-                            client1.UseDefaultCredentials = true;
+                            // Mono has no integrated login: its default credentials are empty and
+                            // would be sent as AUTH, so there none are set.
+                            client1.Credentials = Type.GetType("Mono.Runtime") == null ? CredentialCache.DefaultNetworkCredentials : null;
                         }
 
                         // send message

@@ -1,6 +1,7 @@
 using MailKit.Security;
 using MailKit.Net.Imap;
 using MailKit;
+using MailKit.Search;
 using System.Security.Authentication;
 
 namespace InternetMail.Imap {
@@ -47,11 +48,11 @@ namespace InternetMail.Imap {
             }
         }
 
-        public void DeleteMessage(string strUid) {
+        public void DeleteMessage(string strMessageId) {
             var folder = _client.GetFolder(strSelectedFolder);
             if (folder != null) {
                 folder.Open(FolderAccess.ReadWrite);
-                folder.AddFlags(UniqueId.Parse(strUid), MessageFlags.Deleted, true);
+                folder.AddFlags(folder.Search(SearchQuery.HeaderContains("Message-ID", strMessageId)), MessageFlags.Deleted, true);
                 folder.Expunge();
                 folder.Close();
             }
