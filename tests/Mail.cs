@@ -29,8 +29,33 @@ namespace briveTra.Tests
             string Body = "Hallo", string Attachments = "", string IMAPServer = "", string User = "tester", string PW = "geheim",
             string Account = "", int SMTPPort = 10025, int SMTPLogin = 1, string Sender = "tester@example.org", int Dialog = 0)
         {
-            return Mail.SendMailSMTP(S(Account), S(MailTo), S(CC), S(Subject), S(Body), S(Attachments), S(IMAPServer), 10143, 0,
-                S(User), S(PW), S(""), S("127.0.0.1"), SMTPPort, 0, SMTPLogin, S(""), S(""), S(Sender), Dialog, 0);
+            return Guarded(() => Mail.SendMailSMTP(S(Account), S(MailTo), S(CC), S(Subject), S(Body), S(Attachments), S(IMAPServer), 10143, 0,
+                S(User), S(PW), S(""), S("127.0.0.1"), SMTPPort, 0, SMTPLogin, S(""), S(""), S(Sender), Dialog, 0));
+        }
+
+        /// <summary>
+        /// Runs a call whose dialogs no test may close: open for ten seconds, they are closed, so
+        /// that the call fails instead of waiting. The timer ticks only while a dialog is open.
+        /// </summary>
+        public static bool Guarded(Func<bool> Call)
+        {
+            int nTicks = 0;
+            using (Timer timer = new Timer())
+            {
+                timer.Interval = 200;
+                timer.Tick += delegate
+                {
+                    if (++nTicks % 50 == 0)
+                    {
+                        foreach (Form form in Application.OpenForms.OfType<Form>().ToArray())
+                        {
+                            form.Close();
+                        }
+                    }
+                };
+                timer.Start();
+                return Call();
+            }
         }
 
         /// <summary>

@@ -13,9 +13,9 @@ namespace briveTra.Tests
 
         static unsafe bool Exchange(briveTra Mail, string strSubject, string strPW, string strAttachments)
         {
-            return Mail.SendMailExchange(S(""), S("a@example.org;b@example.org"), S("c@example.org"), S(strSubject), S("Hallo"),
+            return Guarded(() => Mail.SendMailExchange(S(""), S("a@example.org;b@example.org"), S("c@example.org"), S(strSubject), S("Hallo"),
                 S(strAttachments), S("tester"), S(strPW), S(""), S("http://127.0.0.1:10080/EWS/Exchange.asmx"),
-                S("tester@example.org"), 0, 0, 0, S(""), S(""));
+                S("tester@example.org"), 0, 0, 0, S(""), S("")));
         }
 
         [Fact]

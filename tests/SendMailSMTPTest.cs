@@ -39,24 +39,31 @@ namespace briveTra.Tests
             Assert.Equal("a@example.org,b@example.org", Addresses(message.To));
             Assert.Equal("c@example.org", Addresses(message.Cc));
             Assert.Contains("<body>Hallo</body>", message.HtmlBody);
-            MimePart attachment = (MimePart)message.Attachments.Single();
-            Assert.Equal(Path.GetFileName(strAttachment), attachment.FileName);
-            Assert.Equal("Anhang", new StreamReader(attachment.Content.Open()).ReadToEnd());
+            Assert.Equal(Path.GetFileName(strAttachment), message.Attachments.Single().ContentDisposition.FileName);
+            Assert.Equal("Anhang", Content(message));
             Assert.Matches(new Regex("^[0-9a-f-]{36}@127\\.0\\.0\\.1$"), message.MessageId);
+        }
+
+        static string Content(MimeMessage Message)
+        {
+            return new StreamReader(((MimePart)Message.Attachments.Single()).Content.Open()).ReadToEnd();
         }
 
         [Fact]
         public void KeepsACopyInTheSentFolder()
         {
+            string strAttachment = Path.GetTempFileName();
+            File.WriteAllText(strAttachment, "Anhang");
             string strSubject = Unique("Kopie");
 
             using (briveTra Mail = new briveTra())
             {
-                Assert.True(Smtp(Mail, strSubject, IMAPServer: "127.0.0.1"), Mail.QueryLastError());
+                Assert.True(Smtp(Mail, strSubject, IMAPServer: "127.0.0.1", Attachments: strAttachment), Mail.QueryLastError());
             }
 
-            Assert.Single(Received(c_strSmtp, strSubject));
-            Assert.Equal("a@example.org", Addresses(Received(SentFolder, strSubject).Single().To));
+            // the copy is written first: the sent mail still has the whole attachment
+            Assert.Equal("Anhang", Content(Received(c_strSmtp, strSubject).Single()));
+            Assert.Equal("Anhang", Content(Received(SentFolder, strSubject).Single()));
         }
 
         [Fact]

@@ -679,8 +679,7 @@ namespace briveTra
                     var textEncoding = System.Text.Encoding.UTF8;
                     var stream = new MemoryStream();
                     // Serialised after the dialog edits so that the stored copy matches what is
-                    // sent. Needs the internal MailWriter and MailMessage.Send; if the runtime
-                    // lacks them this throws and the whole call fails.
+                    // sent.
                     Message.Save(stream);
                     // ToArray still works on a MemoryStream that has been closed, so the bytes are
                     // copied out this way before loading.
