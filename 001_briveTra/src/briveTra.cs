@@ -606,7 +606,6 @@ namespace briveTra
                     return (false);
                 }
 
-
                 // save to inbox
                 if (strIMAPServer.Length > 0)
                 {
