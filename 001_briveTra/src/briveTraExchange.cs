@@ -115,29 +115,24 @@ namespace briveTra
                     }
                 }
 
-                // dispose attachments
-                foreach (Attachment attachment in Message.Attachments)
-                {
-                    attachment.Dispose();
-                }
-
                 return (true);
             }
             catch (Exception exc)
             {
                 m_strError = exc.ToString();
+                return (false);
             }
-
-            // dispose attachments
-            if (Message != null)
+            finally
             {
-                foreach (Attachment attachment in Message.Attachments)
+                // dispose attachments
+                if (Message != null)
                 {
-                    attachment.Dispose();
+                    foreach (Attachment attachment in Message.Attachments)
+                    {
+                        attachment.Dispose();
+                    }
                 }
             }
-
-            return (false);
         }
 
         /// <summary>
