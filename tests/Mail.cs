@@ -77,6 +77,16 @@ namespace briveTra.Tests
             return string.Join(",", List.Mailboxes.Select(m => m.Address));
         }
 
+        /// <summary>
+        /// A new temp file holding "Anhang".
+        /// </summary>
+        public static string NewAttachment()
+        {
+            string strAttachment = Path.GetTempFileName();
+            File.WriteAllText(strAttachment, "Anhang");
+            return (strAttachment);
+        }
+
         public static string Unique(string strText)
         {
             return strText + " " + Guid.NewGuid().ToString("N");

@@ -21,8 +21,7 @@ namespace briveTra.Tests
         [Fact]
         public void SendsTheMailThroughEws()
         {
-            string strAttachment = Path.GetTempFileName();
-            File.WriteAllText(strAttachment, "Anhang");
+            string strAttachment = NewAttachment();
             string strSubject = Unique("Exchange");
 
             using (briveTra Mail = new briveTra())

@@ -30,7 +30,7 @@ namespace briveTra.Tests
             Registry.SetValue(c_strAppPath, "", Path.Combine(strStub, "stubs", "olk"));
             string strInbox = Path.Combine(Run, "olk");
             Environment.SetEnvironmentVariable("OLK_INBOX", strInbox);
-            string strAttachment = Path.GetTempFileName();
+            string strAttachment = NewAttachment();
             string strSubject = Unique("Outlook");
             string strTempFolders = Path.Combine(Path.GetTempPath(), "briveTra");
 

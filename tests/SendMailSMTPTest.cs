@@ -25,8 +25,7 @@ namespace briveTra.Tests
         [Fact]
         public void SendsTheMailWithoutLogin()
         {
-            string strAttachment = Path.GetTempFileName();
-            File.WriteAllText(strAttachment, "Anhang");
+            string strAttachment = NewAttachment();
             string strSubject = Unique("Grüße äöü");
 
             using (briveTra Mail = new briveTra())
@@ -52,8 +51,7 @@ namespace briveTra.Tests
         [Fact]
         public void KeepsACopyInTheSentFolder()
         {
-            string strAttachment = Path.GetTempFileName();
-            File.WriteAllText(strAttachment, "Anhang");
+            string strAttachment = NewAttachment();
             string strSubject = Unique("Kopie");
 
             using (briveTra Mail = new briveTra())
