@@ -42,11 +42,12 @@ namespace briveTra
         {
             c_mutex.WaitOne();
             {
-                // Only the instance that claimed the flag clears it, so disposing one whose
-                // TryLock failed leaves the holder's claim in place.
+                // Only the instance that claimed the flag clears it, and only once, so disposing
+                // one whose TryLock failed, or disposing again, leaves the holder's claim in place.
                 if (m_blIamProtecting)
                 {
                     c_blLocked=false;
+                    m_blIamProtecting = false;
                 }
             }
             c_mutex.ReleaseMutex();

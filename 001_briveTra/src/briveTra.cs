@@ -461,7 +461,7 @@ namespace briveTra
             {
                 try
                 {
-                    key = Registry.CurrentUser.CreateSubKey(strPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                    key = key ?? Registry.CurrentUser.CreateSubKey(strPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
                     Byte[] value = (Byte[])key.GetValue("PW");
                     Security.UnProtectString(value, ref strPW);
                 }
@@ -564,6 +564,7 @@ namespace briveTra
             MailMessage Message = null;
             InternetMail.Message newMessage = null;
             Client client = null;
+            SmtpClient client1 = null;
 
             try
             {
@@ -671,6 +672,11 @@ namespace briveTra
                         }
                     }
 
+                    if (key != null)
+                    {
+                        key.Close();
+                    }
+
                     // select folder
                     client.SelectFolder(strSentFolder);
 
@@ -690,7 +696,7 @@ namespace briveTra
                 }
 
                 // send per SMTP
-                SmtpClient client1 = new SmtpClient(strSMTPServer);
+                client1 = new SmtpClient(strSMTPServer);
 
                 if (blSMTPSSL != 0)
                 {
@@ -739,7 +745,7 @@ namespace briveTra
                 {
                     try
                     {
-                        key1 = Registry.CurrentUser.CreateSubKey(strPath1, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                        key1 = key1 ?? Registry.CurrentUser.CreateSubKey(strPath1, RegistryKeyPermissionCheck.ReadWriteSubTree);
                         Byte[] value = (Byte[])key1.GetValue("PW");
                         Security.UnProtectString(value, ref strSMTPPW);
                     }
@@ -827,6 +833,13 @@ namespace briveTra
                     }
                 }
 
+                // release the SMTP connection and the registry key
+                client1.Dispose();
+                if (key1 != null)
+                {
+                    key1.Close();
+                }
+
                 // logout
                 if (client != null)
                 {
@@ -870,7 +883,7 @@ namespace briveTra
                 // ignore
             }
 
-            // dispose attachments
+            // dispose attachments and the SMTP client
             try
             {
                 if (Message != null)
@@ -879,6 +892,10 @@ namespace briveTra
                     {
                         attachment.Dispose();
                     }
+                }
+                if (client1 != null)
+                {
+                    client1.Dispose();
                 }
             }
             catch (Exception)
@@ -1048,7 +1065,7 @@ namespace briveTra
                         File.WriteAllText(strEmlPath, strEntryId);
 
                         // create process                      
-                        ProcessStartInfo newProcessInfo = new ProcessStartInfo(strPath1, strEmlPath);
+                        ProcessStartInfo newProcessInfo = new ProcessStartInfo(strPath1, "\"" + strEmlPath + "\"");
 
                         // start executable
                         Process.Start(newProcessInfo);

@@ -114,6 +114,10 @@ namespace briveTra
                         }
                     }
                 }
+                if (key != null)
+                {
+                    key.Close();
+                }
 
                 return (true);
             }

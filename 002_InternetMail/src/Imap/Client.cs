@@ -52,8 +52,9 @@ namespace InternetMail.Imap {
             var folder = _client.GetFolder(strSelectedFolder);
             if (folder != null) {
                 folder.Open(FolderAccess.ReadWrite);
-                folder.AddFlags(folder.Search(SearchQuery.HeaderContains("Message-ID", strMessageId)), MessageFlags.Deleted, true);
-                folder.Expunge();
+                var uids = folder.Search(SearchQuery.HeaderContains("Message-ID", strMessageId));
+                folder.AddFlags(uids, MessageFlags.Deleted, true);
+                folder.Expunge(uids);
                 folder.Close();
             }
         }
