@@ -564,7 +564,7 @@ namespace briveTra
             MailMessage Message = null;
             InternetMail.Message newMessage = null;
             Client client = null;
-            SmtpClient client1 = null;
+            SmtpClient smtpClient = null;
 
             try
             {
@@ -696,24 +696,24 @@ namespace briveTra
                 }
 
                 // send per SMTP
-                client1 = new SmtpClient(strSMTPServer);
+                smtpClient = new SmtpClient(strSMTPServer);
 
                 if (blSMTPSSL != 0)
                 {
-                    client1.EnableSsl = true;
+                    smtpClient.EnableSsl = true;
                 }
                 else
                 {
-                    client1.EnableSsl = false;
+                    smtpClient.EnableSsl = false;
                 }
                 // Port 0 or less keeps SmtpClient's default port.
                 if (lSMTPPort > 0)
                 {
-                    client1.Port = lSMTPPort;
+                    smtpClient.Port = lSMTPPort;
                 }
 
                 // login
-                bool blRetry1 = true;
+                bool blSMTPRetry = true;
 
                 // With SMTP login on, an empty SMTP user first falls back to the IMAP user, which
                 // then also skips reading the SMTP user from the registry.
@@ -725,16 +725,16 @@ namespace briveTra
                     }
                 }
 
-                RegistryKey key1 = null;
-                string strPath1 = @"Software\infra.NET\Client\briveTra\SMTP\" + strAccount;
+                RegistryKey smtpKey = null;
+                string strSMTPPath = @"Software\infra.NET\Client\briveTra\SMTP\" + strAccount;
 
                 // read default data from registry
                 if (strSMTPUser.Length == 0)
                 {
                     try
                     {
-                        key1 = Registry.CurrentUser.CreateSubKey(strPath1, RegistryKeyPermissionCheck.ReadWriteSubTree);
-                        strSMTPUser = (string)key1.GetValue("User", "");
+                        smtpKey = Registry.CurrentUser.CreateSubKey(strSMTPPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                        strSMTPUser = (string)smtpKey.GetValue("User", "");
                     }
                     catch (Exception)
                     {
@@ -745,8 +745,8 @@ namespace briveTra
                 {
                     try
                     {
-                        key1 = key1 ?? Registry.CurrentUser.CreateSubKey(strPath1, RegistryKeyPermissionCheck.ReadWriteSubTree);
-                        Byte[] value = (Byte[])key1.GetValue("PW");
+                        smtpKey = smtpKey ?? Registry.CurrentUser.CreateSubKey(strSMTPPath, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                        Byte[] value = (Byte[])smtpKey.GetValue("PW");
                         Security.UnProtectString(value, ref strSMTPPW);
                     }
                     catch (Exception)
@@ -769,26 +769,26 @@ namespace briveTra
                 }
 
                 // loop until login succeeds !!!!
-                while (blRetry1)
+                while (blSMTPRetry)
                 {
                     try
                     {
                         // login at server ?
                         if (strSMTPUser.Length > 0 && blSMTPLogin != 0)
                         {
-                            client1.UseDefaultCredentials = false;
-                            client1.Credentials = new NetworkCredential(strSMTPUser, strSMTPPW);
+                            smtpClient.UseDefaultCredentials = false;
+                            smtpClient.Credentials = new NetworkCredential(strSMTPUser, strSMTPPW);
                         }
                         else
                         {
                             // Mono has no integrated login: its default credentials are empty and
                             // would be sent as AUTH, so there none are set.
-                            client1.Credentials = Type.GetType("Mono.Runtime") == null ? CredentialCache.DefaultNetworkCredentials : null;
+                            smtpClient.Credentials = Type.GetType("Mono.Runtime") == null ? CredentialCache.DefaultNetworkCredentials : null;
                         }
 
                         // send message
-                        client1.Send(Message);
-                        blRetry1 = false;
+                        smtpClient.Send(Message);
+                        blSMTPRetry = false;
                     }
                     catch (Exception exc_1)
                     {
@@ -802,8 +802,8 @@ namespace briveTra
                         LoginForm.edit_user = true;
                         LoginForm.edit_domain = false;
 
-                        blRetry1 = LoginForm.ShowDialog() == DialogResult.OK ? true : false;
-                        if (blRetry1 == false)
+                        blSMTPRetry = LoginForm.ShowDialog() == DialogResult.OK ? true : false;
+                        if (blSMTPRetry == false)
                         {
                             // canceled
                             throw exc_1;
@@ -814,7 +814,7 @@ namespace briveTra
                         strSMTPPW = LoginForm.password;
 
                         // update
-                        if (key1 != null)
+                        if (smtpKey != null)
                         {
                             Byte[] oHex = null;
 
@@ -822,8 +822,8 @@ namespace briveTra
 
                             try
                             {
-                                key1.SetValue("User", strSMTPUser, RegistryValueKind.String);
-                                key1.SetValue("PW", oHex, RegistryValueKind.Binary);
+                                smtpKey.SetValue("User", strSMTPUser, RegistryValueKind.String);
+                                smtpKey.SetValue("PW", oHex, RegistryValueKind.Binary);
                             }
                             catch (Exception exc_2)
                             {
@@ -834,10 +834,10 @@ namespace briveTra
                 }
 
                 // release the SMTP connection and the registry key
-                client1.Dispose();
-                if (key1 != null)
+                smtpClient.Dispose();
+                if (smtpKey != null)
                 {
-                    key1.Close();
+                    smtpKey.Close();
                 }
 
                 // logout
@@ -893,9 +893,9 @@ namespace briveTra
                         attachment.Dispose();
                     }
                 }
-                if (client1 != null)
+                if (smtpClient != null)
                 {
-                    client1.Dispose();
+                    smtpClient.Dispose();
                 }
             }
             catch (Exception)
@@ -951,11 +951,11 @@ namespace briveTra
                 // Default value of the App Paths key for olk.exe under HKCU. GetValue returns null
                 // when the key is missing, and File.Exists(null) is false, so that case also ends
                 // in the not-found error.
-                string strPath1 = (string)Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\App Paths\\olk.exe", strDefaultValue, strDefaultValue);
+                string strOutlookPath = (string)Microsoft.Win32.Registry.GetValue("HKEY_CURRENT_USER\\Software\\Microsoft\\Windows\\CurrentVersion\\App Paths\\olk.exe", strDefaultValue, strDefaultValue);
 
-                if (strPath1 != "")
+                if (strOutlookPath != "")
                 {
-                    if (File.Exists(strPath1))
+                    if (File.Exists(strOutlookPath))
                     {
                         // create mail
                         Message = new MailMessage();
@@ -1058,14 +1058,14 @@ namespace briveTra
 
                         // load file
                         string strEmlPath = Directory.GetFiles(strTempFolder)[0];
-                        string strEntryId = File.ReadAllText(strEmlPath);
+                        string strEml = File.ReadAllText(strEmlPath);
 
                         // remove sender to allow to select a different from address
-                        strEntryId = strEntryId.Replace("unknown@mailvendor.example", "");
-                        File.WriteAllText(strEmlPath, strEntryId);
+                        strEml = strEml.Replace("unknown@mailvendor.example", "");
+                        File.WriteAllText(strEmlPath, strEml);
 
                         // create process                      
-                        ProcessStartInfo newProcessInfo = new ProcessStartInfo(strPath1, "\"" + strEmlPath + "\"");
+                        ProcessStartInfo newProcessInfo = new ProcessStartInfo(strOutlookPath, "\"" + strEmlPath + "\"");
 
                         // start executable
                         Process.Start(newProcessInfo);
