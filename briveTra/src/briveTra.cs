@@ -193,9 +193,9 @@ namespace briveTra
                 new string(pszDomain),
                 new string(pszUrl),
                 new string(pszSender),
-                blDialog != 0 ? true : false,
-                blTLS12 != 0 ? true : false,
-                blOAuth2 != 0 ? true : false,
+                blDialog != 0,
+                blTLS12 != 0,
+                blOAuth2 != 0,
                 new string(pszAppId),
                 new string(pszMandant));
 
@@ -610,13 +610,6 @@ namespace briveTra
                 // save to inbox
                 if (strIMAPServer.Length > 0)
                 {
-                    bool blImapSSL = false;
-
-                    if (blIMAPSSL != 0)
-                    {
-                        blImapSSL = true;
-                    }
-
                     // set standard port
                     if (lIMAPPort == 0)
                     {
@@ -633,38 +626,32 @@ namespace briveTra
                         strSentFolder = "Gesendete Objekte";
                     }
 
-                    bool blTLS12flag = false;
-                    if (blTLS12 != 0)
-                    {
-                        blTLS12flag = true;
-                    }
-
                     // connect
-                    client = new Client(strIMAPServer, lIMAPPort, blImapSSL, blTLS12flag);
+                    client = new Client(strIMAPServer, lIMAPPort, blIMAPSSL != 0, blTLS12 != 0);
 
                     // login
-                    int blRetry = 1;
+                    bool blRetry = true;
                     // The key is opened only when user or password had to be read from the
                     // registry; only then are the credentials from the login dialog written back.
                     string strPath = @"Software\infra.NET\Client\briveTra\IMAP\" + strAccount;
                     RegistryKey key = ReadLogin(strPath, ref strUser, ref strPW);
 
                     // loop until login succeeds !!!!
-                    while (blRetry != 0)
+                    while (blRetry)
                     {
                         try
                         {
                             // login
                             client.Capability();
                             client.Login(strUser, strPW);
-                            blRetry = 0;
+                            blRetry = false;
                         }
                         catch (Exception exc_1)
                         {
                             string strMessage = "Auf den Mailserver (IMAP) konnte nicht zugegriffen werden. Bitte geben Sie die korrekten Zugangsdaten an oder wenden Sie sich an den Systemadministrator.";
 
-                            blRetry = AskLogin(key, strMessage, ref strUser, ref strIMAPServer, ref strPW, false) ? 1 : 0;
-                            if (blRetry == 0)
+                            blRetry = AskLogin(key, strMessage, ref strUser, ref strIMAPServer, ref strPW, false);
+                            if (!blRetry)
                             {
                                 // canceled
                                 throw exc_1;
@@ -681,7 +668,6 @@ namespace briveTra
                     client.SelectFolder(strSentFolder);
 
                     // create message from message
-                    var textEncoding = System.Text.Encoding.UTF8;
                     var stream = new MemoryStream();
                     // Serialised after the dialog edits so that the stored copy matches what is
                     // sent.
@@ -802,7 +788,7 @@ namespace briveTra
                         LoginForm.edit_user = true;
                         LoginForm.edit_domain = false;
 
-                        blSMTPRetry = LoginForm.ShowDialog() == DialogResult.OK ? true : false;
+                        blSMTPRetry = LoginForm.ShowDialog() == DialogResult.OK;
                         if (blSMTPRetry == false)
                         {
                             // canceled
@@ -959,7 +945,6 @@ namespace briveTra
                     {
                         // create mail
                         Message = new MailMessage();
-                        InternetMail.Message newMessage = new InternetMail.Message();
 
                         Message.SubjectEncoding = System.Text.Encoding.UTF8;
                         Message.Subject = new string(pszSubject);
