@@ -23,7 +23,7 @@ namespace InternetMail.Imap {
 
 			_client.Connect(strServer, nIMAPPort, SSL);
 
-            // По умолчанию выбрана папка INBOX.
+            // INBOX is selected by default.
             strSelectedFolder = "inbox";
         }
 
